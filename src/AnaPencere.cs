@@ -21,7 +21,7 @@ namespace Ralnotra
         private static readonly Color ZEMIN = Color.FromArgb(6, 10, 19);
 
         // Bağlantı kurulamadığında sayfa yerine gösterilen ekran.
-        private const string HATA_SAYFASI =
+        private static readonly string HATA_SAYFASI =
             "<html><head><meta charset='utf-8'><title>Ralnotra</title>" +
             "<style>body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center;" +
             "justify-content:center;background:#060a13;color:#e2e8f0;" +
@@ -30,7 +30,7 @@ namespace Ralnotra
             "a{background:linear-gradient(135deg,#3b82f6,#06b6d4);color:#fff;text-decoration:none;" +
             "padding:12px 28px;border-radius:12px;font-weight:600}</style></head><body>" +
             "<h2>Bağlantı yok</h2><p>İnternet bağlantını kontrol edip tekrar dene.</p>" +
-            "<a href='https://ralnotra.com/'>Tekrar dene</a></body></html>";
+            "<a href='" + Program.Adres + "'>Tekrar dene</a></body></html>";
 
         private readonly WebView2 web = new WebView2();
         private readonly NotifyIcon tepsi = new NotifyIcon();
@@ -60,7 +60,7 @@ namespace Ralnotra
             // Ölçüler ekranın DPI değerine göre hesaplanır.
             AutoScaleMode = AutoScaleMode.Dpi;
             StartPosition = FormStartPosition.Manual;
-            var c = DeviceDpi / 96f;
+            var c = CurrentAutoScaleDimensions.Width / 96f;
             MinimumSize = new Size((int)(420 * c), (int)(520 * c));
             // Akıllı telefon boyutunda açılmasın: ilk açılışta ekranın büyük bir
             // kısmı kullanılsın. Sonraki açılışlarda son konumu geri yüklenir.
@@ -185,7 +185,7 @@ namespace Ralnotra
                 if (e.PermissionKind == CoreWebView2PermissionKind.Notifications)
                     e.State = CoreWebView2PermissionState.Deny;
             };
-            c.Navigate("https://ralnotra.com/");
+            c.Navigate(Program.Adres);
             hazir = true;
         }
 
@@ -194,7 +194,8 @@ namespace Ralnotra
             if (!Uri.TryCreate(adres, UriKind.Absolute, out var u)) return true;
             if (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeHttp)
                 return u.Scheme == "about" || u.Scheme == "data"; // sayfanın kendi ekranları
-            return u.Host == "ralnotra.com" || u.Host.EndsWith(".ralnotra.com");
+            var bizim = new Uri(Program.Adres).Host;
+            return u.Host == bizim || u.Host.EndsWith("." + bizim);
         }
 
         private static void DisariAc(string adres)
@@ -239,7 +240,7 @@ namespace Ralnotra
             tepsi.BalloonTipClicked += (s, e) =>
             {
                 Goster();
-                if (balonLinki != null && hazir) web.CoreWebView2.Navigate("https://ralnotra.com/" + balonLinki.TrimStart('/'));
+                if (balonLinki != null && hazir) web.CoreWebView2.Navigate(Program.Adres + balonLinki.TrimStart('/'));
             };
         }
 
@@ -313,7 +314,7 @@ namespace Ralnotra
             sorguda = true;
             try
             {
-                var cookie = await web.CoreWebView2.CookieManager.GetCookiesAsync("https://ralnotra.com/");
+                var cookie = await web.CoreWebView2.CookieManager.GetCookiesAsync(Program.Adres);
                 if (cookie.Count == 0) return;
                 var sb = new StringBuilder();
                 foreach (var c in cookie) sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
@@ -321,7 +322,7 @@ namespace Ralnotra
                 // Sessiz sorgu sayaçları sıfırdan alır; yalnız sayaçları günceller.
                 long son = sessiz ? -1 : sonMesaj, bson = sessiz ? -1 : sonBildirim;
                 var istek = new HttpRequestMessage(HttpMethod.Get,
-                    "https://ralnotra.com/api/canli-bildirimler?arka=1&son=" + son + "&bson=" + bson);
+                    Program.Adres + "api/canli-bildirimler?arka=1&son=" + son + "&bson=" + bson);
                 istek.Headers.TryAddWithoutValidation("Cookie", sb.ToString());
                 istek.Headers.TryAddWithoutValidation("User-Agent", "RalnotraPC/1.0");
                 istek.Headers.TryAddWithoutValidation("Accept", "application/json");

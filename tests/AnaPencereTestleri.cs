@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ralnotra.Tests
+{
+    // AnaPencere, Program.Main'in başlattığı gibi kendi iş parçacığında; site stubs/Sunucu.
+    public class AnaPencereTestleri : IDisposable
+    {
+        private const BindingFlags GIZLI = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private static readonly string Adres = "http://127.0.0.1:" + BosPort() + "/";
+        private Thread ui;
+        private AnaPencere p;
+        private Process sunucu;
+
+        static AnaPencereTestleri() { Environment.SetEnvironmentVariable("RALNOTRA_ADRES", Adres); }
+
+        public AnaPencereTestleri()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Ralnotra", false);
+            Program.OtomatikBaslat(false);
+        }
+
+        public void Dispose()
+        {
+            if (ui != null && ui.IsAlive) { UI(() => Cagir("Cik")); ui.Join(10000); }
+            if (sunucu != null) sunucu.Kill();
+        }
+
+        private static int BosPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private void Baslat(params string[] args)
+        {
+            ui = new Thread(() => typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { args }));
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            if (args.Length == 0) Bekle(Gorunur);
+        }
+
+        // Mono, pencereyi ancak gösterildiğinde OpenForms'a ekler.
+        private bool Gorunur()
+        {
+            p = Application.OpenForms.OfType<AnaPencere>().FirstOrDefault();
+            return p != null && UI(() => p.Visible);
+        }
+
+        private void SiteyiBaslat()
+        {
+            sunucu = Process.Start(new ProcessStartInfo("mono", "Sunucu.exe " + new Uri(Adres).Port) { UseShellExecute = false, RedirectStandardOutput = true });
+            sunucu.StandardOutput.ReadLine(); // "Dinleniyor: …"
+        }
+
+        private static void Gonder(string yol, string form)
+        {
+            using (var http = new HttpClient())
+                http.PostAsync(Adres + yol, new StringContent(form, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded")).Result.EnsureSuccessStatusCode();
+        }
+
+        private static void Bekle(Func<bool> kosul, int ms = 15000)
+        {
+            var sure = Stopwatch.StartNew();
+            while (!kosul() && sure.ElapsedMilliseconds < ms) Thread.Sleep(50);
+            Assert.True(kosul());
+        }
+
+        private T UI<T>(Func<T> f) { return (T)p.Invoke(f); }
+        private void UI(Action f) { p.Invoke(f); }
+        private object Alan(string ad) { return typeof(AnaPencere).GetField(ad, GIZLI).GetValue(p); }
+        private object Cagir(string ad, params object[] a) { return typeof(AnaPencere).GetMethod(ad, GIZLI).Invoke(p, a); }
+        private int? Ayar(string ad) { return (int?)Registry.CurrentUser.OpenSubKey("Software\\Ralnotra")?.GetValue(ad); }
+        private LinkLabel Sayfa() { return UI(() => (LinkLabel)((WebView2)Alan("web")).Controls[0]); }
+        private string Baslik() { return UI(() => p.Text); }
+
+        private void Tikla(string yazi)
+        {
+            var ll = Sayfa();
+            UI(() =>
+            {
+                var bag = ll.Links.Cast<LinkLabel.Link>().First(b => ll.Text.Substring(b.Start, b.Length) == yazi);
+                typeof(LinkLabel).GetMethod("OnLinkClicked", GIZLI).Invoke(ll, new object[] { new LinkLabelLinkClickedEventArgs(bag) });
+            });
+        }
+
+        private void Kontrol()
+        {
+            UI(() => Cagir("Kontrol", false));
+            Bekle(() => !(bool)Alan("sorguda"));
+        }
+
+        private ToolStripItem MenuOgesi(string yazi)
+        {
+            return ((NotifyIcon)Alan("tepsi")).ContextMenuStrip.Items.Cast<ToolStripItem>().First(o => o.Text == yazi);
+        }
+
+        [Fact]
+        public void ArkaBaslayanPencereGosterOlayiylaAcilirCikOlayiylaKapanir()
+        {
+            Baslat("--arka");
+            Thread.Sleep(1000);
+            Assert.True(ui.IsAlive);
+            Assert.False(Gorunur());
+            // İkinci başlatma çalışan kopyaya Goster der; önceki testlerin dinleyicileri de olaya uyanabilir.
+            for (var i = 0; i < 10 && !Gorunur(); i++) { typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { new string[0] }); Thread.Sleep(300); }
+            Assert.True(Gorunur());
+            for (var i = 0; i < 20 && ui.IsAlive; i++) { typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { new[] { "--cik" } }); ui.Join(300); }
+            Assert.False(ui.IsAlive);
+        }
+
+        [Fact]
+        public void TepsiMenusuAyarlariYazar()
+        {
+            Baslat();
+            UI(() => MenuOgesi("Bildirimler").PerformClick());
+            Assert.Equal(0, Ayar("Bildirimler"));
+            UI(() => MenuOgesi("Bildirimler").PerformClick());
+            Assert.Equal(1, Ayar("Bildirimler"));
+            UI(() => MenuOgesi("Windows açılınca başlat").PerformClick());
+            Assert.True(Program.OtomatikBaslatAcik());
+            UI(() => MenuOgesi("Windows açılınca başlat").PerformClick());
+            Assert.False(Program.OtomatikBaslatAcik());
+        }
+
+        [Fact]
+        public void KapatmaTepsiyeIndirirIpucuBirKezGosterilir()
+        {
+            Baslat();
+            UI(() => p.Close());
+            Assert.False(UI(() => p.Visible));
+            Assert.True(ui.IsAlive);
+            Assert.Equal(1, Ayar("TepsiIpucu"));
+            // İpucu bir daha gösterilmez: balon linki yerinde kalır.
+            UI(() => { Cagir("Goster"); typeof(AnaPencere).GetField("balonLinki", GIZLI).SetValue(p, "/x"); p.Close(); });
+            Assert.Equal("/x", Alan("balonLinki"));
+        }
+
+        [Fact]
+        public void PencereSonKonumundaAcilirEkranDisindaysaOrtada()
+        {
+            Baslat();
+            var varsayilan = UI(() => p.Bounds);
+            UI(() => p.Bounds = new System.Drawing.Rectangle(30, 40, 700, 600));
+            UI(() => Cagir("Cik"));
+            ui.Join(10000);
+            Baslat();
+            Assert.Equal(new System.Drawing.Rectangle(30, 40, 700, 600), UI(() => p.Bounds));
+            UI(() => Cagir("Cik"));
+            ui.Join(10000);
+
+            Registry.CurrentUser.CreateSubKey("Software\\Ralnotra").SetValue("Konum", "-9000,-9000,700,600,0");
+            Baslat();
+            Assert.Equal(varsayilan, UI(() => p.Bounds));
+        }
+    }
+}
