@@ -34,7 +34,13 @@ namespace Ralnotra.Tests
 
         public void Dispose()
         {
-            if (ui != null && ui.IsAlive) { UI(() => Cagir("Cik")); ui.Join(10000); }
+            if (ui != null && ui.IsAlive)
+            {
+                // Yarım kalan yükleme ya da sorgu bir sonraki testin iş parçacığına düşmesin.
+                Bekle(() => Sayfa().Text != "" && !(bool)Alan("sorguda"));
+                UI(() => Cagir("Cik"));
+                ui.Join(10000);
+            }
             if (sunucu != null) sunucu.Kill();
         }
 
@@ -49,7 +55,14 @@ namespace Ralnotra.Tests
 
         private void Baslat(params string[] args)
         {
-            ui = new Thread(() => typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { args }));
+            ui = new Thread(() =>
+            {
+                // Mono'nun WindowsFormsSynchronizationContext'i ilk UI iş parçacığına bağlı kalmasın.
+                var k = new Control();
+                k.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", GIZLI).SetValue(null, k);
+                typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { args });
+            });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
@@ -168,6 +181,96 @@ namespace Ralnotra.Tests
             Registry.CurrentUser.CreateSubKey("Software\\Ralnotra").SetValue("Konum", "-9000,-9000,700,600,0");
             Baslat();
             Assert.Equal(varsayilan, UI(() => p.Bounds));
+        }
+
+        [Fact]
+        public void PencereBasligiSayfaninBasligidir()
+        {
+            SiteyiBaslat();
+            Baslat();
+            Bekle(() => Baslik() == "Ralnotra /");
+        }
+
+        [Fact]
+        public void DisBaglantiPencereyiTerkEtmezIcYeniPencereAyniPencerede()
+        {
+            SiteyiBaslat();
+            Baslat();
+            Bekle(() => Baslik() == "Ralnotra /");
+            Tikla("dış site");
+            Thread.Sleep(1000);
+            Assert.Equal("Ralnotra /", Baslik());
+            Tikla("yeni pencerede mesajlar");
+            Bekle(() => Baslik() == "Ralnotra /mesajlar");
+        }
+
+        [Fact]
+        public void SiteYoksaBaglantiYokSayfasi()
+        {
+            Baslat();
+            Bekle(() => Sayfa().Text.Contains("Bağlantı yok"));
+            Assert.Equal("Ralnotra", Baslik());
+            Assert.Equal(Adres, UI(() => ((string[])Sayfa().Links[0].LinkData)[0]));
+        }
+
+        [Fact]
+        public void YeniMesajlarBalonlaHaberVerilir()
+        {
+            SiteyiBaslat();
+            Baslat();
+            Bekle(() => Baslik() == "Ralnotra /");
+            UI(() => p.Close());
+            Gonder("mesaj", "id=7&ad=Ayşe&metin=Merhaba");
+            Kontrol(); // oturum çerezi yok: sorgu yok
+            Assert.Equal(-1L, Alan("sonMesaj"));
+
+            Tikla("giris");
+            Bekle(() => Baslik() == "Ralnotra /giris");
+            Kontrol(); // ilk sorgu yalnız sayaçları alır
+            Assert.Equal(1L, Alan("sonMesaj"));
+            Assert.Null(Alan("balonLinki"));
+            Gonder("mesaj", "id=7&ad=Ayşe&metin=Merhaba");
+            Kontrol();
+            Assert.Equal("/mesajlar/7", Alan("balonLinki"));
+            UI(() => typeof(AnaPencere).GetField("balonLinki", GIZLI).SetValue(p, null));
+            Kontrol(); // sayaçlar ilerledi: aynı mesaj yeniden gösterilmez
+            Assert.Null(Alan("balonLinki"));
+
+            Gonder("mesaj", "id=8&ad=Can&metin=Selam");
+            Gonder("mesaj", "id=9&ad=Ece&metin=Naber");
+            Kontrol();
+            Assert.Equal("/mesajlar", Alan("balonLinki"));
+            Gonder("bildirim", "baslik=Duyuru&metin=Yeni&link=/duyurular");
+            Gonder("mesaj", "id=9&ad=Ece&metin=Orada");
+            Kontrol();
+            Assert.Equal("/mesajlar/9", Alan("balonLinki"));
+
+            UI(() => MenuOgesi("Bildirimler").PerformClick());
+            Gonder("mesaj", "id=8&ad=Can&metin=Hey");
+            Kontrol();
+            Assert.Equal(5L, Alan("sonMesaj"));
+
+            UI(() => typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", GIZLI).Invoke(Alan("tepsi"), new object[] { EventArgs.Empty }));
+            Bekle(() => Gorunur() && Baslik() == "Ralnotra /mesajlar/9");
+        }
+
+        [Fact]
+        public void BizimMiKurallari()
+        {
+            Func<string, bool> bizimMi = a => (bool)typeof(AnaPencere).GetMethod("BizimMi", GIZLI).Invoke(null, new object[] { a });
+            Environment.SetEnvironmentVariable("RALNOTRA_ADRES", "https://ralnotra.com/");
+            try
+            {
+                Assert.True(bizimMi("https://ralnotra.com/mesajlar"));
+                Assert.True(bizimMi("http://cdn.ralnotra.com/a.png"));
+                Assert.False(bizimMi("https://koturalnotra.com/"));
+                Assert.False(bizimMi("https://ralnotra.com.example.org/"));
+                Assert.True(bizimMi("about:blank"));
+                Assert.True(bizimMi("data:text/html,x"));
+                Assert.False(bizimMi("mailto:a@ralnotra.com"));
+                Assert.False(bizimMi("file:///etc/passwd"));
+            }
+            finally { Environment.SetEnvironmentVariable("RALNOTRA_ADRES", Adres); }
         }
     }
 }
