@@ -61,7 +61,7 @@ namespace Ralnotra.Tests
                 var k = new Control();
                 k.CreateControl();
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", GIZLI).SetValue(null, k);
-                typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { args });
+                Main(args);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
@@ -75,6 +75,8 @@ namespace Ralnotra.Tests
             p = Application.OpenForms.OfType<AnaPencere>().FirstOrDefault();
             return p != null && UI(() => p.Visible);
         }
+
+        private static void Main(params string[] args) { typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { args }); }
 
         private void SiteyiBaslat()
         {
@@ -132,9 +134,9 @@ namespace Ralnotra.Tests
             Assert.True(ui.IsAlive);
             Assert.False(Gorunur());
             // İkinci başlatma çalışan kopyaya Goster der; önceki testlerin dinleyicileri de olaya uyanabilir.
-            for (var i = 0; i < 10 && !Gorunur(); i++) { typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { new string[0] }); Thread.Sleep(300); }
+            for (var i = 0; i < 10 && !Gorunur(); i++) { Main(); Thread.Sleep(300); }
             Assert.True(Gorunur());
-            for (var i = 0; i < 20 && ui.IsAlive; i++) { typeof(Program).GetMethod("Main", GIZLI).Invoke(null, new object[] { new[] { "--cik" } }); ui.Join(300); }
+            for (var i = 0; i < 20 && ui.IsAlive; i++) { Main("--cik"); ui.Join(300); }
             Assert.False(ui.IsAlive);
         }
 
