@@ -244,7 +244,7 @@ namespace Ralnotra
             };
         }
 
-        private void OlayDinle(string ad, Action is_)
+        private void OlayDinle(string ad, Action islem)
         {
             var olay = new EventWaitHandle(false, EventResetMode.AutoReset, ad);
             new Thread(() =>
@@ -252,7 +252,7 @@ namespace Ralnotra
                 while (true)
                 {
                     olay.WaitOne();
-                    try { BeginInvoke(is_); }
+                    try { BeginInvoke(islem); }
                     catch { break; }
                 }
             }) { IsBackground = true }.Start();
@@ -314,10 +314,10 @@ namespace Ralnotra
             sorguda = true;
             try
             {
-                var cookie = await web.CoreWebView2.CookieManager.GetCookiesAsync(Program.Adres);
-                if (cookie.Count == 0) return;
+                var cerezler = await web.CoreWebView2.CookieManager.GetCookiesAsync(Program.Adres);
+                if (cerezler.Count == 0) return;
                 var sb = new StringBuilder();
-                foreach (var c in cookie) sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
+                foreach (var c in cerezler) sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
 
                 // Sessiz sorgu sayaçları sıfırdan alır; yalnız sayaçları günceller.
                 long son = sessiz ? -1 : sonMesaj, bson = sessiz ? -1 : sonBildirim;
@@ -344,35 +344,35 @@ namespace Ralnotra
 
         private void Haber(Dictionary<string, object> j)
         {
-            var boollar = new List<string[]>();
+            var haberler = new List<string[]>();
             foreach (Dictionary<string, object> k in Liste(j, "kisiler"))
             {
                 var adet = Sayi(k, "adet", 1);
                 var kisiMetni = Metin(k, "metin");
-                boollar.Add(new[] { Metin(k, "ad"),
+                haberler.Add(new[] { Metin(k, "ad"),
                     adet > 1 ? adet + " yeni mesaj · " + kisiMetni : kisiMetni,
                     "/mesajlar/" + Sayi(k, "id", 0) });
             }
             foreach (Dictionary<string, object> b in Liste(j, "bildirimler"))
-                boollar.Add(new[] { Metin(b, "baslik"), Metin(b, "metin"), Metin(b, "link") });
-            if (boollar.Count == 0) return;
+                haberler.Add(new[] { Metin(b, "baslik"), Metin(b, "metin"), Metin(b, "link") });
+            if (haberler.Count == 0) return;
 
             string baslik, metin;
-            if (boollar.Count == 1)
+            if (haberler.Count == 1)
             {
-                baslik = boollar[0][0];
-                metin = boollar[0][1];
-                balonLinki = boollar[0][2];
+                baslik = haberler[0][0];
+                metin = haberler[0][1];
+                balonLinki = haberler[0][2];
             }
             else
             {
-                baslik = "Ralnotra · " + boollar.Count + " yeni bildirim";
+                baslik = "Ralnotra · " + haberler.Count + " yeni bildirim";
                 var sb = new StringBuilder();
-                for (var i = 0; i < boollar.Count && i < 3; i++)
-                    sb.Append(boollar[i][0]).Append(": ").Append(boollar[i][1]).Append('\n');
+                for (var i = 0; i < haberler.Count && i < 3; i++)
+                    sb.Append(haberler[i][0]).Append(": ").Append(haberler[i][1]).Append('\n');
                 metin = sb.ToString().TrimEnd();
-                var tumu = boollar.TrueForAll(b => b[2].StartsWith("/mesajlar/"));
-                balonLinki = tumu ? "/mesajlar" : boollar[0][2];
+                var tumu = haberler.TrueForAll(b => b[2].StartsWith("/mesajlar/"));
+                balonLinki = tumu ? "/mesajlar" : haberler[0][2];
             }
             tepsi.ShowBalloonTip(8000, Kisalt(baslik, 60), Kisalt(metin, 250), ToolTipIcon.None);
             if (Visible) Yanip(true);
