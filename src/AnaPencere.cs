@@ -134,7 +134,7 @@ namespace Ralnotra
             }
 
             var c = web.CoreWebView2;
-            c.Settings.UserAgent = c.Settings.UserAgent + " RalnotraPC/1.0";
+            c.Settings.UserAgent = c.Settings.UserAgent + " RalnotraPC/" + SurumBilgisi.Ad;
             c.Settings.AreDevToolsEnabled = false;
             c.Settings.IsStatusBarEnabled = false;
             c.Settings.AreDefaultContextMenusEnabled = true;
@@ -324,7 +324,7 @@ namespace Ralnotra
                 var istek = new HttpRequestMessage(HttpMethod.Get,
                     Program.Adres + "api/canli-bildirimler?arka=1&son=" + son + "&bson=" + bson);
                 istek.Headers.TryAddWithoutValidation("Cookie", sb.ToString());
-                istek.Headers.TryAddWithoutValidation("User-Agent", "RalnotraPC/1.0");
+                istek.Headers.TryAddWithoutValidation("User-Agent", "RalnotraPC/" + SurumBilgisi.Ad);
                 istek.Headers.TryAddWithoutValidation("Accept", "application/json");
 
                 var cevap = await http.SendAsync(istek);
