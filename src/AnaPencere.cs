@@ -329,8 +329,7 @@ namespace Ralnotra
 
                 var cevap = await http.SendAsync(istek);
                 if (cevap.StatusCode != System.Net.HttpStatusCode.OK) return;
-                var js = new JavaScriptSerializer();
-                var j = js.DeserializeObject(await cevap.Content.ReadAsStringAsync()) as Dictionary<string, object>;
+                var j = new JavaScriptSerializer().DeserializeObject(await cevap.Content.ReadAsStringAsync()) as Dictionary<string, object>;
                 if (j == null) return;
 
                 sonMesaj = Sayi(j, "son", son);
